@@ -17,8 +17,8 @@ public interface IDalleliaHn212 : IAsyncDisposable
 
     // Tầng 2 — Business
     Task<CitizenCard> ReadCardAsync(string? accessCode = null, TimeSpan? timeout = null, CancellationToken ct = default);
-    Task<CitizenCard> ReadQrAsync(TimeSpan? timeout = null, CancellationToken ct = default);
-    Task<(byte[] Jpeg, FaceMatch? Match)> CaptureFaceAsync(TimeSpan? timeout = null, CancellationToken ct = default);
+    Task<CitizenCard?> ReadQrAsync(TimeSpan? timeout = null, CancellationToken ct = default);
+    Task<(byte[]? Photo, FaceMatch? Match)> CaptureFaceAsync(TimeSpan? timeout = null, CancellationToken ct = default);
     Task<FaceMatch> CompareFaceAsync(byte[] chipPhoto, byte[] livePhoto, CancellationToken ct = default);
     Task<FingerResult> VerifyFingerAsync(CitizenCard card, TimeSpan? timeout = null, CancellationToken ct = default);
 }

@@ -37,7 +37,7 @@ public sealed class MockReader : IDalleliaHn212, IAsyncDisposable
     {
         foreach (var stage in new[] { "CONNECT_CARD", "PACE", "READ_DGS", "VERIFY_SOD", "FINISH" })
         {
-            OnEvent?.Invoke(new ReaderEvent(ReaderEventKind.Read, "START", Stage: stage));
+            OnEvent?.Invoke(new ReaderEvent(ReaderEventKind.Read, "START", Step: stage));
             await Task.Delay(120, ct);
         }
         return new CitizenCard

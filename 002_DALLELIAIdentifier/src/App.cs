@@ -10,6 +10,7 @@ public static class AppInfo
     public const string AppId    = "identifier";
     public const int    Build    = 101;
     public const string Platform = "win-x64";
+    public const string AppExe   = "DALLELIA-Identifier.exe";
 
     public static string Version =>
         typeof(AppInfo).Assembly
@@ -21,6 +22,13 @@ public static class AppInfo
         "MCowBQYDK2VwAyEA607cY40+XAELIGNJrH7hA5GrQ+w9Gro9JZi/svRhjrU=";
 
     public const string HubBase = "https://hub.example";
+}
+
+public static class HubClient
+{
+    /// <summary>Địa chỉ Hub: biến môi trường DALLELIA_HUB nếu có, không thì AppInfo.HubBase.</summary>
+    public static string Base =>
+        Environment.GetEnvironmentVariable("DALLELIA_HUB") is { Length: > 0 } h ? h.TrimEnd('/') : AppInfo.HubBase;
 }
 
 public sealed class Paths

@@ -26,6 +26,8 @@ public sealed class BridgeManager : IDisposable
     public string? LastError { get; private set; }
     public int Restarts { get; private set; }
 
+    public BridgeManager(Paths p, Func<Settings> settings) { _p = p; _settings = settings; }
+
     private static string ServiceTokenFile => OperatingSystem.IsWindows()
         ? @"C:\ProgramData\DALLELIA\HN212\bridge.token"            // V2: DALLELIA-HN212 (SYSTEM)
         : Path.Combine(Path.GetTempPath(), "dallelia-hn212", "bridge.token");

@@ -57,7 +57,7 @@ public sealed class Updater
     {
         if (State is "downloading" or "applying") return;
         State = "checking"; Message = null; LastCheck = DateTimeOffset.Now;
-        var url = $"{HubClient.Base}/api/v1/updates/check?app={AppInfo.Id}" +
+        var url = $"{HubClient.Base}/api/v1/updates/check?app={AppInfo.AppId}" +
                   $"&platform={AppInfo.Platform}&version={AppInfo.Version}" +
                   $"&build={AppInfo.Build}&device={Uri.EscapeDataString(_device)}";
         var j = await _http.GetFromJsonAsync<JsonObject>(url);
@@ -81,7 +81,7 @@ public sealed class Updater
         var build = l["build"].GetValue<int>();
 
         // 1) xác thực nguồn TRƯỚC (chữ ký Ed25519 của Hub) – không verify là không được cài
-        if (!VerifySig(AppInfo.Id, AppInfo.Platform, ver, build, sha, sig))
+        if (!VerifySig(AppInfo.AppId, AppInfo.Platform, ver, build, sha, sig))
             throw new InvalidOperationException("Chữ ký Hub không hợp lệ – từ chối gói cập nhật");
 
         // 2) tải (cache) rồi verify SHA-256
@@ -163,7 +163,7 @@ public sealed class Updater
     {
         try
         {
-            var raw = Convert.FromBase64String(AppInfo.UpdatePublicKeyB64);
+            var raw = Convert.FromBase64String(AppInfo.HubPubKeySpki);
             var pub = new Ed25519PublicKeyParameters(raw, raw.Length - 32); // SPKI: 12 byte đầu là header
             var v = new Ed25519Signer(); v.Init(false, pub);
             var msg = System.Text.Encoding.UTF8.GetBytes(string.Join("|", app, pf, ver, build, sha));
@@ -184,7 +184,7 @@ public sealed class Updater
         try
         {
             await _http.PostAsJsonAsync(HubClient.Base + "/api/v1/updates/report",
-                new { app = AppInfo.Id, device_id = _device, ev, version = ver ?? AppInfo.Version, platform = AppInfo.Platform });
+                new { app = AppInfo.AppId, device_id = _device, ev, version = ver ?? AppInfo.Version, platform = AppInfo.Platform });
         }
         catch { }
     }

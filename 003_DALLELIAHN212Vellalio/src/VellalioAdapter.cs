@@ -9,7 +9,6 @@
  */
 using System.Linq.Expressions;
 using System.Reflection;
-using DALLELIA.HN212.Core;
 
 namespace DALLELIA.HN212.Vellalio;
 
@@ -105,16 +104,16 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         // false, so FingerChipMatch and Led are false and Edition defaults to HN212.
         bool sdkFinger = Has("StartFingerCapture") && finger?.Available == true;
         Capabilities = new Capabilities(
-            Chip: Has("StartReadCard") || Has("StartMonitor"),
-            QrScan: _readerT.GetProperty("CardQrcodeData") != null,
+            ReadChip: Has("StartReadCard") || Has("StartMonitor"),
+            ReadQr: _readerT.GetProperty("CardQrcodeData") != null,
             FaceCapture: Has("StartFaceCapture"),
             FaceCompare: Has("CompareFace"),
             FingerCapture: sdkFinger,
-            FingerChipMatch: sdkFinger && finger!.CanMatchChip,
-            AntiSpoofing: _asm.GetType(NsReader + ".HN212.HN212SpoofMode") != null,
-            Led: sdkFinger);
+            FingerMatchChip: sdkFinger && finger!.CanMatchChip,
+            AntiSpoofFace: _asm.GetType(NsReader + ".HN212.HN212SpoofMode") != null,
+            AntiSpoofFinger: sdkFinger);
         // An explicit edition overrides detection, even when no sensor is present.
-        Edition = edition ?? (sdkFinger ? Edition.HN212Plus : Edition.HN212);
+        Edition = edition ?? (sdkFinger ? Edition.HN212_PLUS : Edition.HN212);
         // Events are hooked last, after Capabilities and Edition are set.
         HookEvents();
     }
@@ -131,7 +130,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         Set(cfg, "FaceMatchingPercent", (int)FaceMatchingPercent);
         Set(cfg, "AutoCaptureFaceAntiSpoofing", true);
         // Follows Edition, which may come from the constructor argument rather than detection.
-        Set(cfg, "EnableFingerPrint", Edition == Edition.HN212Plus);
+        Set(cfg, "EnableFingerPrint", Edition == Edition.HN212_PLUS);
         // An unknown mode name leaves the vendor default in place, because SetEnum ignores values
         // it cannot parse.
         SetEnum(cfg, "SpoofingMode", SpoofingMode);
@@ -175,10 +174,10 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         // absent.
         var man = Get(dev, "ManufactureConfig") ?? Get(dev, "Manufacture");
         return new DeviceInfo(
-            Model: "HN212" + (Edition == Edition.HN212Plus ? " PLUS" : ""),
-            Serial: t(man, "SerialNumber") ?? t(dev, "SerialNumber"),
-            Firmware: t(man, "FwVersion"),
-            Hardware: t(Get(dev, "HardwareConfig"), "HwVersion"),
+            Model: "HN212" + (Edition == Edition.HN212_PLUS ? " PLUS" : ""),
+            SerialNumber: t(man, "SerialNumber") ?? t(dev, "SerialNumber"),
+            FirmwareVersion: t(man, "FwVersion"),
+            HardwareVersion: t(Get(dev, "HardwareConfig"), "HwVersion"),
             Connected: Call(_reader, "IsDeviceConnected") is true,
             Edition: Edition, VendorSdk: VendorVersion(), DalleliaSdk: SdkInfo.Version);
     }
@@ -329,7 +328,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     /// returns a no_face result instead of throwing. Cancellation also ends the delay and returns
     /// no_face, and StopFaceCapture always runs in finally.
     /// </summary>
-    public async Task<(byte[]? Photo, FaceMatch Anti)> CaptureFaceAsync(TimeSpan? timeout = null, CancellationToken ct = default)
+    public async Task<(byte[]? Photo, FaceMatch? Match)> CaptureFaceAsync(TimeSpan? timeout = null, CancellationToken ct = default)
     {
         _faceTcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
         if (FaceCamera != null) { try { Set(_reader, "FaceCaptureCamId", FaceCamera); } catch { } } // ép lại ngay trước khi chụp
@@ -338,7 +337,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         {
             var timeoutTask = Task.Delay(timeout ?? TimeSpan.FromSeconds(15), ct);
             if (await Task.WhenAny(_faceTcs.Task, timeoutTask) != _faceTcs.Task)
-                return (null, new FaceMatch(0, false, "no_face", FaceHints.For("no_face").Hint));
+                return (null, new FaceMatch(0, false, "no_face", FaceHints.For("no_face").Vi));
             // Holds the raw vendor event object that OnVendor passed to TrySetResult.
             var ev = await _faceTcs.Task!;
             var type = Get(ev!, "FaceType")?.ToString();
@@ -352,9 +351,9 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
             return type switch
             {
                 "SUCCESS" => (data, new FaceMatch(100, true)),
-                "FAIL_SPOOR_FACE" => (null, new FaceMatch(0, false, "spoof", FaceHints.For("spoof").Hint)),
-                "FAIL_MULTI_FACE" => (null, new FaceMatch(0, false, "multi", FaceHints.For("multi").Hint)),
-                _ => (null, new FaceMatch(0, false, "no_face", FaceHints.For("no_face").Hint)),
+                "FAIL_SPOOR_FACE" => (null, new FaceMatch(0, false, "spoof", FaceHints.For("spoof").Vi)),
+                "FAIL_MULTI_FACE" => (null, new FaceMatch(0, false, "multi", FaceHints.For("multi").Vi)),
+                _ => (null, new FaceMatch(0, false, "no_face", FaceHints.For("no_face").Vi)),
             };
         }
         finally { TryCall(_reader, "StopFaceCapture"); _faceTcs = null; }
@@ -375,8 +374,8 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
             var invalid = Get(r, "invalidCode")?.ToString();
             var code = invalid is null or "OK" ? null : invalid;
             return new FaceMatch(matching,
-                Match: code is not ("FaceFromImage" or "CardImgIsSpoofing"),
-                ReasonCode: code, Hint: code == null ? null : FaceHints.For(code).Hint);
+                Live: code is not ("FaceFromImage" or "CardImgIsSpoofing"),
+                Problem: code, Hint: code == null ? null : FaceHints.For(code).Vi);
         }, ct);
 
     /// <summary>
@@ -387,7 +386,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     {
         var finger = _finger;
         if (finger is not { Available: true } || !Capabilities.FingerCapture)
-            return Task.FromResult(new FingerResult(FingerStatus.NoConsent, null, "Thiết bị không có cảm biến vân tay (cần HN212 PLUS)"));
+            return Task.FromResult(new FingerResult(FingerStatus.NotSupported, null, "Thiết bị không có cảm biến vân tay (cần HN212 PLUS)"));
         return finger.VerifyAsync(this, _reader, card, timeout ?? TimeSpan.FromSeconds(20), ct);
     }
 
@@ -442,17 +441,17 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
                 // the diagnostic event and otherwise dropped.
                 if (status == "SUCCESS" || status == "FAILURE")
                 {
-                    Emit(new ReaderEvent(ReaderEventKind.Face, status, faceType));
+                    Emit(new ReaderEvent(ReaderEventKind.FaceCapture, status, faceType));
                     _faceTcs?.TrySetResult(e);
                 }
                 return;
             }
             switch (evName)
             {
-                case "READER": Emit(new ReaderEvent(ReaderEventKind.ReaderState, Get(e, "NewState")?.ToString() ?? "", Get(e, "Message")?.ToString())); break;
+                case "READER": Emit(new ReaderEvent(ReaderEventKind.Reader, Get(e, "NewState")?.ToString() ?? "", Get(e, "Message")?.ToString())); break;
                 // Besides counting presence for ReadCardAsync, the latest state is kept for the
                 // WAIT_CARD diagnostic text.
-                case "CARD": _cardEvents++; _cardState = Get(e, "NewState")?.ToString(); Emit(new ReaderEvent(ReaderEventKind.CardPresence, _cardState ?? "")); break;
+                case "CARD": _cardEvents++; _cardState = Get(e, "NewState")?.ToString(); Emit(new ReaderEvent(ReaderEventKind.Card, _cardState ?? "")); break;
                 case "READ":
                     {
                         var step = Get(e, "Step")?.ToString();
@@ -467,7 +466,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
                 case "FACECAPTURE":
                     {
                         var status = Get(e, "Status")?.ToString();
-                        Emit(new ReaderEvent(ReaderEventKind.Face, status ?? "", Get(e, "Message")?.ToString()));
+                        Emit(new ReaderEvent(ReaderEventKind.FaceCapture, status ?? "", Get(e, "Message")?.ToString()));
                         // Reached only for event types without a FaceType property, since those
                         // are handled above.
                         if (status is "SUCCESS" or "FAILURE") _faceTcs?.TrySetResult(e);
@@ -488,7 +487,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
                         Get(e, "NewState")?.ToString() ?? "", Get(e, "Message")?.ToString()));
                     break;
                 case "SCAN":
-                    Emit(new ReaderEvent(ReaderEventKind.CaptureResult, "DATA", Get(e, "Message")?.ToString()));
+                    Emit(new ReaderEvent(ReaderEventKind.Scan, "DATA", Get(e, "Message")?.ToString()));
                     break;
                 // Unknown event names are still surfaced as Info events carrying the name.
                 default: Emit(new ReaderEvent(ReaderEventKind.Info, evName)); break;

@@ -5,6 +5,7 @@ using System.Text.Json.Serialization;
 using Microsoft.AspNetCore.Mvc;
 using DALLELIA.HN212;
 using DALLELIA.HN212.Vellalio;
+using DALLELIA.HN212.Bridge;
 
 // ─── DALLELIA-HN212 Bridge ─────────────────────────────────────
 // Cầu QR + Vellalio CR518-2 + VinCA eID NFC
@@ -39,7 +40,7 @@ IDalleliaHn212 dev;
 string mode;
 if (Has("--mock") || vendor == null)
 {
-    dev = new MockReader(Has("--basic") ? Edition.Basic : Edition.Plus);
+    dev = new MockReader(Has("--basic") ? Edition.HN212 : Edition.HN212_PLUS);
     mode = "mock";
 }
 else
@@ -47,7 +48,7 @@ else
     IFingerModule? fp = null;
     try { fp = (IFingerModule?)Activator.CreateInstance(Type.GetType("DALLELIA.HN212.Plus.FingerModule, DALLELIA.HN212.Plus") ?? typeof(object)); }
     catch { /* không có plugin → Basic */ }
-    dev = new VellalioAdapter(vendor, fingerModule: fp);
+    dev = new VellalioAdapter(vendor, finger: fp);
     mode = "vellalio";
 }
 
@@ -71,8 +72,8 @@ builder.Services.ConfigureHttpJsonOptions(o =>
 builder.Logging.AddFilter("Microsoft", LogLevel.Warning);
 var app = builder.Build();
 var log = app.Logger;
-dev.OnEvent += e => { if (e.Kind != ReaderEventKind.CaptureFrame)
-    log.LogInformation("ev {k} {s} {st} {m}", e.Kind, e.State, e.Step, e.Kind is ReaderEventKind.Status or ReaderEventKind.Error or ReaderEventKind.Warning or ReaderEventKind.CameraProbe or ReaderEventKind.CameraProgress ? e.Message : null); };
+dev.OnEvent += e => { if (e.Kind != ReaderEventKind.Scan)
+    log.LogInformation("ev {k} {s} {st} {m}", e.Kind, e.State, e.Step, e.Kind is ReaderEventKind.Info or ReaderEventKind.Error or ReaderEventKind.Camera ? e.Message : null); };
 
 // ── chỉ phục vụ trên 127.0.0.1 + token ──
 app.Use(async (ctx, next) =>
@@ -170,7 +171,7 @@ app.MapPost("/v1/session/{id}/face", async (string id, FaceReq? r, CancellationT
 
     var (jpeg, check) = await dev.CaptureFaceAsync(TimeSpan.FromSeconds(r?.TimeoutSec ?? 12), ct);
     if (jpeg is null)
-        return Results.Json(new { ok = true, message = check?.Problem, hint = FaceHints.For(check?.Problem).msg, step = FaceHints.For(check?.Problem).step, session = CardDto(s) });
+        return Results.Json(new { ok = true, message = check?.Problem, hint = FaceHints.For(check?.Problem).Vi, hint_en = FaceHints.For(check?.Problem).En, session = CardDto(s) });
 
     var m = await dev.CompareFaceAsync(anh, jpeg, ct);
     System.Security.Cryptography.CryptographicOperations.ZeroMemory(jpeg); // xóa memory trước khi lưu, trả fail hay pass
@@ -178,7 +179,7 @@ app.MapPost("/v1/session/{id}/face", async (string id, FaceReq? r, CancellationT
     // chất lượng ảnh (quá nhỏ/thiếu đầu) = chưa đánh giá được, KHÔNG phải fail bảo mật.
     bool retryable = m.Problem is "FaceIsSmall" or "FaceIsShort" or "FaceImgNoFace";
     if (retryable && s.FaceTries++ < policy.FaceRetries)
-        return Results.Json(new { ok = true, message = m.Problem, hint = FaceHints.For(m.Problem).msg, step = FaceHints.For(m.Problem).step, session = CardDto(s) });
+        return Results.Json(new { ok = true, message = m.Problem, hint = FaceHints.For(m.Problem).Vi, hint_en = FaceHints.For(m.Problem).En, session = CardDto(s) });
 
     s.Flags = policy.WithFace(s.Flags, m);
     log.LogInformation("face 1a {p}% live={l} -> {f}", Math.Round(m.Percent, 1), m.Live, s.Flags.F1a);
@@ -189,7 +190,7 @@ app.MapPost("/v1/session/{id}/face", async (string id, FaceReq? r, CancellationT
 app.MapPost("/v1/session/{id}/finger", async (string id, FaceReq? r, CancellationToken ct) =>
 {
     var s = S(id);
-    if (r?.Skip == true) { s.Flags = s.Flags with { F1b = FlagState.Skipped }; return new { session = CardDto(s), finger = new FingerResult(FingerStatus.Skipped) }; }
+    if (r?.Skip == true) { s.Flags = s.Flags with { F1b = FlagState.Skipped }; return new { session = CardDto(s), finger = new FingerResult(FingerStatus.Canceled) }; }
     var fr = await dev.VerifyFingerAsync(s.Card ?? new CitizenCard(), r?.TimeoutSec is { } t ? TimeSpan.FromSeconds(t) : TimeSpan.FromSeconds(20), ct);
     s.Flags = policy.WithFinger(s.Flags, fr);
     log.LogInformation("finger 1b {st} {p}", fr.Status, fr.Percent);

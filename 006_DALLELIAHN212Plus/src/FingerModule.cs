@@ -41,20 +41,20 @@ public sealed class FingerModule : IFingerModule
     public async Task<FingerResult> VerifyAsync(IDalleliaHn212 adapter, object reader, CitizenCard? card,
         TimeSpan timeout, CancellationToken ct)
     {
-        if (!Available) return new FingerResult(FingerStatus.NoSensor, null, "Không phát hiện cảm biến vân tay");
+        if (!Available) return new FingerResult(FingerStatus.NotSupported, null, "Không phát hiện cảm biến vân tay");
 
         var tcs = new TaskCompletionSource<FingerResult>(TaskCreationOptions.RunContinuationsAsynchronously);
         void Handler(ReaderEvent e)
         {
-            if (e.Kind != ReaderEventKind.Fingerprint) return;
+            if (e.Kind != ReaderEventKind.Finger) return;
             switch (e.State)
             {
-                case "SUCCESS": tcs.TrySetResult(new FingerResult(FingerStatus.Captured, null, "Đã lấy vân tay sống")); break;
+                case "SUCCESS": tcs.TrySetResult(new FingerResult(FingerStatus.CaptureOnly, null, "Đã lấy vân tay sống")); break;
                 case "TIMEOUT": tcs.TrySetResult(new FingerResult(FingerStatus.Timeout, null, "Hết thời gian chờ đặt ngón tay")); break;
                 case "FAILURE":
                     // Thông báo lỗi chứa "poof" = sai cấu hình.
                     tcs.TrySetResult(new FingerResult(e.Message?.Contains("poof", StringComparison.OrdinalIgnoreCase) == true
-                        ? FingerStatus.ConfigMismatch : FingerStatus.SensorError, null, e.Message));
+                        ? FingerStatus.Spoof : FingerStatus.Error, null, e.Message));
                     break;
             }
         }
@@ -62,10 +62,10 @@ public sealed class FingerModule : IFingerModule
         try
         {
             reader.GetType().GetMethod("StartFingerCapture")!.Invoke(reader, new object[] { (int)timeout.TotalMilliseconds });
-            using var reg = ct.Register(() => tcs.TrySetResult(new FingerResult(FingerStatus.Aborted, null, null)));
+            using var reg = ct.Register(() => tcs.TrySetResult(new FingerResult(FingerStatus.Canceled, null, null)));
             var first = await Task.WhenAny(tcs.Task, Task.Delay(timeout + TimeSpan.FromSeconds(2), ct));
             var result = first == tcs.Task ? tcs.Task.Result : new FingerResult(FingerStatus.Timeout, null, null);
-            if (result.Status != FingerStatus.Captured || _match == null) return result;
+            if (result.Status != FingerStatus.CaptureOnly || _match == null) return result;
             // So khớp mẫu sống ⇄ vân tay trên CCCD (nén chip).
             object? score = _match.GetParameters().Length == 0
                 ? _match.Invoke(reader, null)                                 // đã nạp sẵn mẫu
@@ -75,7 +75,7 @@ public sealed class FingerModule : IFingerModule
             if (val == null)
                 return result with { Message = $"SDK hãng có {_match.Name} nhưng chưa ánh xạ kết quả – cần DALLELIA hiệu chỉnh" };
             double pct = Convert.ToDouble(val) <= 1 ? Convert.ToDouble(val) * 100 : Convert.ToDouble(val);
-            return new FingerResult(pct >= 50 ? FingerStatus.Match : FingerStatus.MismatchOrFake, pct, null);
+            return new FingerResult(pct >= 50 ? FingerStatus.Matched : FingerStatus.NotMatched, pct, null);
         }
         finally
         {

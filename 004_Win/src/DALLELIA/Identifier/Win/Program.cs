@@ -1,5 +1,3 @@
-using DALLELIA.Identifier.Server;
-
 namespace DALLELIA.Identifier.Win;
 
 static class Program
