@@ -110,9 +110,9 @@ public sealed class SecureTemp : IDisposable
 
     public byte[] Decrypt(byte[] blob)
     {
-        if (blob.Length < 40 || !blob.AsSpan(0, 4).SequenceEqual(Magic))
+        if (blob.Length < 40 || !blob.AsSpan(0, Magic.Length).SequenceEqual(Magic))
             throw new CryptographicException("Không phải tệp tạm BELRONIX");
-        int off = 4;
+        int off = Magic.Length;
         ushort wl = BitConverter.ToUInt16(blob, off); off += 2;
         var wrapped = _rsa.Decrypt(blob.AsSpan(off, wl).ToArray(), RSAEncryptionPadding.OaepSHA256);
         off += wl;
