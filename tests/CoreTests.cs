@@ -18,7 +18,7 @@ public class CoreTests
     static byte[] Utf8(string s) => Tlv(0x0C, Encoding.UTF8.GetBytes(s));
     static byte[] Field(int n, params byte[][] values) => Tlv(0x30, [Tlv(0x02, [(byte)n]), .. values]);
 
-    static byte[] Dg13() => Tlv(0x6D, Tlv(0x30,
+    internal static byte[] Dg13() => Tlv(0x6D, Tlv(0x30,
         Field(1, Utf8("001099012345")),
         Field(2, Tlv(0x1E, Encoding.BigEndianUnicode.GetBytes("NGUYỄN VĂN AN"))),
         Field(3, Utf8("01/02/1999")),

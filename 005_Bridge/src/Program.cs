@@ -59,7 +59,6 @@ int swept = store.SweepAll();
 var sessions = new ConcurrentDictionary<string, Sess>();
 var listeners = new ConcurrentDictionary<Guid, Action<ReaderEvent>>();
 dev.OnEvent += e => { foreach (var cb in listeners.Values) cb(e); };
-await dev.StartAsync();
 
 var builder = WebApplication.CreateSlimBuilder(args.Where(a => !a.StartsWith("--")).ToArray());
 builder.WebHost.UseUrls($"http://127.0.0.1:{port}");
@@ -74,6 +73,7 @@ var app = builder.Build();
 var log = app.Logger;
 dev.OnEvent += e => { if (e.Kind != ReaderEventKind.Scan)
     log.LogInformation("ev {k} {s} {st} {m}", e.Kind, e.State, e.Step, e.Kind is ReaderEventKind.Info or ReaderEventKind.Error or ReaderEventKind.Camera ? e.Message : null); };
+await dev.StartAsync();   // sau khi gắn log: sự kiện STARTED/FACE_CAMERA vào nhật ký
 
 // ── chỉ phục vụ trên 127.0.0.1 + token ──
 app.Use(async (ctx, next) =>
