@@ -157,7 +157,7 @@ public sealed class IdentifierHost
         {
             using var req = new HttpRequestMessage(HttpMethod.Post, new Uri(Bridge.Base, "v1/policy"));
             req.Headers.Add("x-dallelia-token", Bridge.Token);
-            req.Content = new StringContent(JsonSerializer.Serialize(new { fm = Settings.FaceMin, fpm = Settings.FingerMin, l = 2 }), Encoding.UTF8, "application/json");
+            req.Content = new StringContent(JsonSerializer.Serialize(new { face_min_percent = Settings.FaceMin, finger_min_percent = Settings.FingerMin, face_retries = 2 }), Encoding.UTF8, "application/json");
             await Bridge.Http.SendAsync(req);
         }
         catch { }
