@@ -36,12 +36,12 @@ public sealed class IdentifierFixture : IAsyncLifetime
     public Task DisposeAsync() => Host.StopAsync();
 }
 
+/// <summary>The bundled Bridge's port 8768 and the Identifier start's 8767 are fixed: these classes run one by one.</summary>
 [CollectionDefinition("identifier")]
-public class IdentifierCollection : ICollectionFixture<IdentifierFixture> { }
+public class IdentifierCollection { }
 
-/// <summary>Ports 8767/8768 of the Identifier and its Bridge are fixed, so these never run side by side.</summary>
 [Collection("identifier")]
-public class IdentifierTests(IdentifierFixture f)
+public class IdentifierTests(IdentifierFixture f) : IClassFixture<IdentifierFixture>
 {
     [Fact]
     public async Task PageCarriesTheUiTokenAndTheApiRefusesStrangers()
