@@ -32,7 +32,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     private readonly object _reader;
     private readonly Type _readerT;
     /// <summary>
-    /// Null means no finger support, which turns off FingerCapture, FingerChipMatch and Led in
+    /// Null means no finger support, which turns off FingerCapture, FingerMatchChip and AntiSpoofFinger in
     /// Capabilities.
     /// </summary>
     private readonly IFingerModule? _finger;
@@ -101,7 +101,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         // Matches by name only, so any overload counts as present.
         bool Has(string m) => _readerT.GetMethod(m, BindingFlags.Public | BindingFlags.Instance) != null;
         // Both sides are required: with StartFingerCapture present but finger null, sdkFinger is
-        // false, so FingerChipMatch and Led are false and Edition defaults to HN212.
+        // false, so FingerMatchChip and AntiSpoofFinger are false and Edition defaults to HN212.
         bool sdkFinger = Has("StartFingerCapture") && finger?.Available == true;
         Capabilities = new Capabilities(
             ReadChip: Has("StartReadCard") || Has("StartMonitor"),
@@ -361,7 +361,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
 
     /// <summary>
     /// Runs the vendor call on the thread pool. A missing matching value counts as 0, and values on
-    /// a 0–1 scale are scaled, so 0.82 becomes 82 while 87 stays 87. Match is false only for the
+    /// a 0–1 scale are scaled, so 0.82 becomes 82 while 87 stays 87. Live is false only for the
     /// two listed codes: any other code still matches but carries a reason and hint, and
     /// FaceMatchingPercent is not applied here.
     /// </summary>
@@ -379,7 +379,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         }, ct);
 
     /// <summary>
-    /// Without an available module or the capture capability, it returns NoConsent at once instead
+    /// Without an available module or the capture capability, it returns NotSupported at once instead
     /// of throwing; the default timeout is 20 s.
     /// </summary>
     public Task<FingerResult> VerifyFingerAsync(CitizenCard card, TimeSpan? timeout = null, CancellationToken ct = default)
