@@ -18,19 +18,18 @@ app.MapGet("/api/v1/updates/check", (HttpRequest q) =>
 {
     int.TryParse(q.Query["build"], out var asked);
     var best = Directory.GetFiles(dir, q.Query["app"] + "-*.zip")
-        .Select(f => Regex.Match(Path.GetFileName(f), @"-(?<v>[^-]+)-(?<b>\d+)\.zip$"))
-        .Where(m => m.Success && int.Parse(m.Groups["b"].Value) > asked)
-        .MaxBy(m => int.Parse(m.Groups["b"].Value));
-    if (best == null) return Results.Json(new { latest = (object?)null });
-    var file = Path.Combine(dir, q.Query["app"] + best.Value);
-    using var s = File.OpenRead(file);
+        .Select(f => (File: f, M: Regex.Match(Path.GetFileName(f), @"-(?<v>[^-]+)-(?<b>\d+)\.zip$")))
+        .Where(x => x.M.Success && int.Parse(x.M.Groups["b"].Value) > asked)
+        .OrderByDescending(x => int.Parse(x.M.Groups["b"].Value)).FirstOrDefault();
+    if (best.File == null) return Results.Json(new { latest = (object?)null });
+    using var s = File.OpenRead(best.File);
     return Results.Json(new
     {
         latest = new
         {
-            version = best.Groups["v"].Value,
-            build = int.Parse(best.Groups["b"].Value),
-            url = "/api/v1/updates/files/" + Path.GetFileName(file),
+            version = best.M.Groups["v"].Value,
+            build = int.Parse(best.M.Groups["b"].Value),
+            url = "/api/v1/updates/files/" + Path.GetFileName(best.File),
             sha256 = Convert.ToHexString(SHA256.HashData(s)).ToLowerInvariant(),
             size = s.Length,
             signature = "",
