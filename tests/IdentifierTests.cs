@@ -98,9 +98,12 @@ public class IdentifierTests(IdentifierFixture f) : IClassFixture<IdentifierFixt
     [Fact]
     public async Task BridgeRestartBringsTheBridgeBack()
     {
+        await f.Json(HttpMethod.Put, "/api/app/settings", "{\"face_min\":90,\"finger_min\":85,\"simulation\":true,\"auto_update\":false}");
         var r = await f.Json(HttpMethod.Post, "/api/app/bridge/restart");
         Assert.True(r["ok"]!.GetValue<bool>());
         Assert.True((await f.Json(HttpMethod.Get, "/api/app/info"))["bridge"]!["running"]!.GetValue<bool>());
         Assert.NotNull((await f.Json(HttpMethod.Post, "/api/dev/v1/session/start"))["session"]);
+        var policy = (await f.Json(HttpMethod.Get, "/api/dev/v1/info"))["policy"]!;
+        Assert.Equal((90, 85), (policy["face_min_percent"]!.GetValue<double>(), policy["finger_min_percent"]!.GetValue<double>()));
     }
 }

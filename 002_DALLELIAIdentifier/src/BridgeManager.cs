@@ -25,6 +25,8 @@ public sealed class BridgeManager : IDisposable
     public string? Mode { get; private set; }                // mock | real
     public string? LastError { get; private set; }
     public int Restarts { get; private set; }
+    /// <summary>Chạy sau mỗi lần khởi động lại (nút, khay, watchdog): IdentifierHost đẩy ngưỡng đã lưu.</summary>
+    public Func<Task>? Restarted { get; init; }
 
     public BridgeManager(Paths p, Func<Settings> settings) { _p = p; _settings = settings; }
 
@@ -140,6 +142,7 @@ public sealed class BridgeManager : IDisposable
                 Log.W($"Bridge đã dừng (mã {_child.ExitCode}) – khởi động lại lần {Restarts}");
                 await Task.Delay(Math.Min(30000, 1000 * Restarts * Restarts));
                 await StartBundled(_settings().Simulation);
+                if (Restarted != null) await Restarted();
             }
         }
     }
@@ -149,6 +152,7 @@ public sealed class BridgeManager : IDisposable
         Stop(); _cts = new();
         Restarts = 0; Token = null; Base = null; Source = "none";
         await StartAsync();
+        if (Restarted != null) await Restarted();
     }
 
     private async Task<string?> Healthy(Uri b)

@@ -42,7 +42,7 @@ public sealed class IdentifierHost
         Settings = Settings.Load(P);
         DeviceId = P.DeviceId();
         Port = port;
-        Bridge = new BridgeManager(P, () => Settings);
+        Bridge = new BridgeManager(P, () => Settings) { Restarted = PushPolicy };
         Audit = new AuditLog(P);
         Updater = new Updater(P, () => Settings, DeviceId) { IsBusy = () => _busy && DateTime.UtcNow - _lastBusy < TimeSpan.FromMinutes(3) };
     }
