@@ -48,6 +48,23 @@ public class BridgeVendorTests
     }
 
     [Fact]
+    public void FaceCameraIsTheFirstWithoutVid058fOrTheHintedOne()
+    {
+        var v = Vendor(card: false);
+        File.Copy(Path.Combine(Util.Root, "stubs", "RAR.IdCard.Sdk.Reader", "vendor", "DirectShowLib.dll"), Path.Combine(v, "DirectShowLib.dll"));
+        string[] cams = [@"USB2.0 PC CAMERA|\\?\usb#vid_058f&pid_3822#5&1", @"Integrated Webcam|\\?\usb#vid_0c45&pid_6a10#6&2", @"Logitech C920|\\?\usb#vid_046d&pid_082d#7&3"];
+        File.WriteAllLines(Path.Combine(v, "cameras.txt"), cams);
+        using (var b = new BridgeProc("--vendor", v))
+        {
+            var info = b.Get("v1/info").Json!;
+            Assert.Equal(@"\\?\usb#vid_0c45&pid_6a10#6&2", info["face_camera"]!.ToString());
+            Assert.Equal(3, info["cameras"]!.AsArray().Count);
+        }
+        using var hinted = new BridgeProc("--vendor", v, "--face-cam", "c920");
+        Assert.Equal(@"\\?\usb#vid_046d&pid_082d#7&3", hinted.Get("v1/info").Json!["face_camera"]!.ToString());
+    }
+
+    [Fact]
     public void EnforcePrivacyTurnsOffErrorImagesAndKeepsOneBackup()
     {
         var v = Vendor(card: false);
