@@ -44,6 +44,16 @@ public class BridgeMockTests
     }
 
     [Fact]
+    public void WithoutDataTheTokenIsNotTakenFromTheSharedTempFolder()
+    {
+        var tmp = Directory.CreateDirectory(Path.Combine(Util.TempDir(), "dallelia-hn212")).Parent!.FullName;
+        File.WriteAllText(Path.Combine(tmp, "dallelia-hn212", "bridge.token"), "KNOWN");
+        using var b = new BridgeProc(new Dictionary<string, string> { ["TMPDIR"] = tmp, ["XDG_DATA_HOME"] = Util.TempDir() }, "--mock");
+        Assert.NotEqual("KNOWN", b.Token);
+        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(b.Data));
+    }
+
+    [Fact]
     public void BasicEditionQrSkipsPolicyAndEvents()
     {
         using var b = new BridgeProc("--mock", "--basic", "--temp", Util.TempDir());

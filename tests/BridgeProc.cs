@@ -10,16 +10,22 @@ sealed class BridgeProc : IDisposable
 {
     readonly Process _p;
     public readonly HttpClient Http;
-    public string Data { get; } = Util.TempDir();
+    public string Data { get; }
     public string Token { get; }
     public readonly StringBuilder Out = new();
 
-    public BridgeProc(params string[] args)
+    public BridgeProc(params string[] args) : this(null, args) { }
+
+    /// <summary>With env, no --data: the Bridge's default data folder under env's XDG_DATA_HOME.</summary>
+    public BridgeProc(Dictionary<string, string>? env, params string[] args)
     {
         int port = Util.FreePort();
+        Data = env == null ? Util.TempDir() : Path.Combine(env["XDG_DATA_HOME"], "dallelia-hn212");
         var psi = new ProcessStartInfo(Path.Combine(AppContext.BaseDirectory, "DALLELIA.HN212.Bridge"))
         { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
-        foreach (var a in new[] { "--port", port.ToString(), "--data", Data }.Concat(args)) psi.ArgumentList.Add(a);
+        foreach (var (k, v) in env ?? []) psi.Environment[k] = v;
+        string[] data = env == null ? ["--data", Data] : [];
+        foreach (var a in new[] { "--port", port.ToString() }.Concat(data).Concat(args)) psi.ArgumentList.Add(a);
         _p = Process.Start(psi)!;
         _p.OutputDataReceived += (_, e) => { lock (Out) Out.AppendLine(e.Data); };
         _p.ErrorDataReceived += (_, e) => { lock (Out) Out.AppendLine(e.Data); };

@@ -78,7 +78,7 @@ public class UpdaterTests
         var tmp = Util.TempDir();
         var psi = new ProcessStartInfo(Path.Combine(app, "DALLELIA.Identifier")) { UseShellExecute = false, RedirectStandardOutput = true };
         psi.Environment["DALLELIA_HUB"] = hubUrl;
-        psi.Environment["TMPDIR"] = tmp;
+        psi.Environment["XDG_DATA_HOME"] = tmp;
         using var id = Process.Start(psi)!;
         try
         {

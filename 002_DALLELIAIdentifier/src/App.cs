@@ -46,8 +46,9 @@ public sealed class Paths
         Data = data ?? (OperatingSystem.IsWindows()
             ? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
                            "DALLELIA", "Identifier")
-            : Path.Combine(Path.GetTempPath(), "dallelia-identifier"));
-        Directory.CreateDirectory(Data);
+            : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dallelia-identifier"));
+        if (OperatingSystem.IsWindows()) Directory.CreateDirectory(Data);
+        else Directory.CreateDirectory(Data, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
     }
 
     private static string Dir(string p) { Directory.CreateDirectory(p); return p; }

@@ -20,13 +20,15 @@ string? Val(string k) { var i = Array.IndexOf(argv, k); return i >= 0 && i + 1 <
 
 var port = int.TryParse(Val("--port"), out var p) ? p : 8766;
 
-// dữ liệu trên ổ cài đặt (ProgramData trên Windows).
+// dữ liệu trên ổ cài đặt (ProgramData trên Windows; nơi khác: thư mục dữ liệu riêng của người dùng,
+// không phải thư mục tạm dùng chung mà người khác có thể tạo trước kèm token).
 // Đổi port gì, kiosk vẫn tìm thấy token trong thư mục ổn định.
 var dataDir = Val("--data")
     ?? (OperatingSystem.IsWindows()
         ? @"C:\ProgramData\DALLELIA\HN212"
-        : Path.Combine(Path.GetTempPath(), "dallelia-hn212"));
-Directory.CreateDirectory(dataDir);
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dallelia-hn212"));
+if (OperatingSystem.IsWindows()) Directory.CreateDirectory(dataDir);
+else Directory.CreateDirectory(dataDir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 var tokenPath = Path.Combine(dataDir, "bridge.token");
 if (!File.Exists(tokenPath))
     File.WriteAllText(tokenPath, Convert.ToHexString(
