@@ -214,11 +214,13 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
             Emit(new ReaderEvent(ReaderEventKind.Info, "WAIT_CARD", "sensors=" + SensorsText() + " card=" + (_cardState ?? "?")));
             // null/rỗng = để vendor tự đọc
             if (!string.IsNullOrEmpty(accessCode)) Call(_reader, "StartReadCard", accessCode);
-            // Cancellation completes _readTcs as canceled, so the later await on it throws.
+            // Cancellation completes _readTcs as canceled, so the later await on it throws; the
+            // delays below take no ct, so a canceled delay never wins WhenAny as a timeout.
             using var reg = ct.Register(() => _readTcs.TrySetCanceled());
             var limit = timeout ?? TimeSpan.FromSeconds(45);
-            // Sau 3 giây chưa có kết quả và chưa thấy thẻ: gọi lại StartReadCard(null) để vendor đọc lại.
-            var first = await Task.WhenAny(_readTcs.Task, Task.Delay(TimeSpan.FromSeconds(3), ct));
+            // Sau 3 giây (giới hạn ngắn hơn thì hết giới hạn) chưa có kết quả và chưa thấy thẻ: gọi lại StartReadCard(null) để vendor đọc lại.
+            var kick = limit < TimeSpan.FromSeconds(3) ? limit : TimeSpan.FromSeconds(3);
+            var first = await Task.WhenAny(_readTcs.Task, Task.Delay(kick));
             // The read is restarted only when no access code was given, because with a code
             // StartReadCard was already called explicitly.
             if (first != _readTcs.Task && _cardEvents == startedAt && string.IsNullOrEmpty(accessCode))
@@ -231,7 +233,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
             // The second wait covers the rest of the limit: with the default 45 s, 3 s are already
             // spent and 42 s remain. The timeout message then depends on whether any card activity
             // was counted.
-            if (await Task.WhenAny(_readTcs.Task, Task.Delay(limit - TimeSpan.FromSeconds(3), ct)) != _readTcs.Task)
+            if (await Task.WhenAny(_readTcs.Task, Task.Delay(limit - kick)) != _readTcs.Task)
                 throw new TimeoutException(_cardEvents == startedAt
                     ? $"Không thấy thẻ được đặt lên đầu đọc trong {limit.TotalSeconds:0} giây (cảm biến: {SensorsText()})"
                     : "Thẻ đã đặt nhưng đọc chip chưa xong – giữ yên thẻ, đặt mặt sau (mã MRZ) úp xuống kính đầu đọc");

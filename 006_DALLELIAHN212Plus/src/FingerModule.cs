@@ -63,7 +63,8 @@ public sealed class FingerModule : IFingerModule
         {
             reader.GetType().GetMethod("StartFingerCapture")!.Invoke(reader, new object[] { (int)timeout.TotalMilliseconds });
             using var reg = ct.Register(() => tcs.TrySetResult(new FingerResult(FingerStatus.Canceled, null, null)));
-            var first = await Task.WhenAny(tcs.Task, Task.Delay(timeout + TimeSpan.FromSeconds(2), ct));
+            // Không truyền ct cho Delay: hủy đi qua reg (Canceled), không thành Timeout.
+            var first = await Task.WhenAny(tcs.Task, Task.Delay(timeout + TimeSpan.FromSeconds(2)));
             var result = first == tcs.Task ? tcs.Task.Result : new FingerResult(FingerStatus.Timeout, null, null);
             if (result.Status != FingerStatus.CaptureOnly || _match == null) return result;
             // So khớp mẫu sống ⇄ vân tay trên CCCD (nén chip).
