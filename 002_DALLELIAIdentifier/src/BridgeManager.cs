@@ -132,15 +132,16 @@ public sealed class BridgeManager : IDisposable
     /// chờ tăng dần). Chỉ khi Bridge RÕ RÀNG đã chết.</summary>
     private async Task Watchdog()
     {
-        while (!_cts.IsCancellationRequested)
+        var ct = _cts.Token;   // của lần khởi động này: RestartAsync thay _cts, vòng cũ phải dừng
+        while (!ct.IsCancellationRequested)
         {
-            try { await Task.Delay(5000, _cts.Token); } catch { break; }
+            try { await Task.Delay(5000, ct); } catch { break; }
             if (Source != "bundled") continue;
             if (_child is { HasExited: true } && Restarts < 20)
             {
                 Restarts++;
                 Log.W($"Bridge đã dừng (mã {_child.ExitCode}) – khởi động lại lần {Restarts}");
-                await Task.Delay(Math.Min(30000, 1000 * Restarts * Restarts));
+                try { await Task.Delay(Math.Min(30000, 1000 * Restarts * Restarts), ct); } catch { break; }
                 await StartBundled(_settings().Simulation);
                 if (Restarted != null) await Restarted();
             }

@@ -140,7 +140,7 @@ public sealed class IdentifierHost
                 await using var st = await resp.Content.ReadAsStreamAsync(ctx.RequestAborted);
                 var buf = new byte[8192]; int n;
                 while ((n = await st.ReadAsync(buf, ctx.RequestAborted)) > 0) { await ctx.Response.Body.WriteAsync(buf.AsMemory(0, n), ctx.RequestAborted); await ctx.Response.Body.FlushAsync(ctx.RequestAborted); }
-            } catch (OperationCanceledException) { } catch (HttpRequestException ex) { if (!ctx.Response.HasStarted) { ctx.Response.StatusCode = 502; await ctx.Response.WriteAsJsonAsync(new { error = "Mất kết nối DALLELIA-HN212 Bridge: " + ex.Message }); } }
+            } catch (OperationCanceledException) when (ctx.RequestAborted.IsCancellationRequested) { } catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException) { if (!ctx.Response.HasStarted) { ctx.Response.StatusCode = 502; await ctx.Response.WriteAsJsonAsync(new { error = "Mất kết nối DALLELIA-HN212 Bridge: " + ex.Message }); } }
         });
 
         await Bridge.StartAsync();
@@ -158,9 +158,10 @@ public sealed class IdentifierHost
             using var req = new HttpRequestMessage(HttpMethod.Post, new Uri(Bridge.Base, "v1/policy"));
             req.Headers.Add("x-dallelia-token", Bridge.Token);
             req.Content = new StringContent(JsonSerializer.Serialize(new { face_min_percent = Settings.FaceMin, finger_min_percent = Settings.FingerMin, face_retries = 2 }), Encoding.UTF8, "application/json");
-            await Bridge.Http.SendAsync(req);
+            using var resp = await Bridge.Http.SendAsync(req);
+            resp.EnsureSuccessStatusCode();
         }
-        catch { }
+        catch (Exception e) { Log.W("Không đẩy được ngưỡng sang Bridge: " + e.Message); }
     }
 
     static FileExtensionContentTypeProvider Ctp()

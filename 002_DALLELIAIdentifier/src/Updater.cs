@@ -55,7 +55,7 @@ public sealed class Updater
 
     public async Task CheckAsync(bool download)
     {
-        if (State is "downloading" or "applying") return;
+        if (State is "downloading" or "applying" or "ready") return;   // bản đã sẵn sàng chờ hết phiên: giữ nguyên
         State = "checking"; Message = null; LastCheck = DateTimeOffset.Now;
         var url = $"{HubClient.Base}/api/v1/updates/check?app={AppInfo.AppId}" +
                   $"&platform={AppInfo.Platform}&version={AppInfo.Version}" +
