@@ -218,7 +218,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
             // delays below take no ct, so a canceled delay never wins WhenAny as a timeout.
             using var reg = ct.Register(() => _readTcs.TrySetCanceled());
             var limit = timeout ?? TimeSpan.FromSeconds(45);
-            // Sau 3 giây (giới hạn ngắn hơn thì hết giới hạn) chưa có kết quả và chưa thấy thẻ: gọi lại StartReadCard(null) để vendor đọc lại.
+            // Sau 3 giây (hoặc cả giới hạn, nếu ngắn hơn) chưa có kết quả và chưa thấy thẻ: gọi lại StartReadCard(null) để vendor đọc lại.
             var kick = limit < TimeSpan.FromSeconds(3) ? limit : TimeSpan.FromSeconds(3);
             var first = await Task.WhenAny(_readTcs.Task, Task.Delay(kick));
             // The read is restarted only when no access code was given, because with a code
