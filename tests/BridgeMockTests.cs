@@ -48,7 +48,7 @@ public class BridgeMockTests
     {
         var tmp = Directory.CreateDirectory(Path.Combine(Util.TempDir(), "dallelia-hn212")).Parent!.FullName;
         File.WriteAllText(Path.Combine(tmp, "dallelia-hn212", "bridge.token"), "KNOWN");
-        using var b = new BridgeProc(new Dictionary<string, string> { ["TMPDIR"] = tmp, ["XDG_DATA_HOME"] = Util.TempDir() }, "--mock");
+        using var b = new BridgeProc(new Dictionary<string, string> { ["TMPDIR"] = tmp, ["XDG_DATA_HOME"] = Path.Combine(Util.TempDir(), "new") }, "--mock");
         Assert.NotEqual("KNOWN", b.Token);
         Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(b.Data));
     }

@@ -32,7 +32,7 @@ public sealed class BridgeManager : IDisposable
 
     private static string ServiceTokenFile => OperatingSystem.IsWindows()
         ? @"C:\ProgramData\DALLELIA\HN212\bridge.token"            // V2: DALLELIA-HN212 (SYSTEM)
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dallelia-hn212", "bridge.token");
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "dallelia-hn212", "bridge.token");
 
     public async Task StartAsync()
     {

@@ -26,7 +26,7 @@ var port = int.TryParse(Val("--port"), out var p) ? p : 8766;
 var dataDir = Val("--data")
     ?? (OperatingSystem.IsWindows()
         ? @"C:\ProgramData\DALLELIA\HN212"
-        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "dallelia-hn212"));
+        : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "dallelia-hn212"));
 if (OperatingSystem.IsWindows()) Directory.CreateDirectory(dataDir);
 else Directory.CreateDirectory(dataDir, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
 var tokenPath = Path.Combine(dataDir, "bridge.token");
