@@ -4,7 +4,7 @@ namespace DALLELIA.Tests;
 public class LauncherTests
 {
     static string Launcher() =>
-        Directory.GetFiles(Path.Combine(Util.Root, "004_Win", "Launcher", "bin"), "Launcher.exe", SearchOption.AllDirectories)
+        Directory.GetFiles(Path.Combine(Util.Root, "Launcher", "bin"), "Launcher.exe", SearchOption.AllDirectories)
             .OrderByDescending(File.GetLastWriteTimeUtc).First();
 
     static string Install(params string[] apps)
