@@ -45,7 +45,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     private volatile int _cardEvents;
     // Trạng thái thẻ mới nhất từ vendor (CARD.NewState)
     private string? _cardState;
-    private const BindingFlags PI = BindingFlags.Public | BindingFlags.Instance;
+    private const BindingFlags PublicInstance = BindingFlags.Public | BindingFlags.Instance;
 
     /// <summary>
     /// Raised only through Emit, which swallows subscriber exceptions.
@@ -99,7 +99,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         try { _finger?.Attach(_asm, _reader); } catch { }
 
         // Matches by name only, so any overload counts as present.
-        bool Has(string m) => _readerT.GetMethod(m, BindingFlags.Public | BindingFlags.Instance) != null;
+        bool Has(string m) => _readerT.GetMethod(m, PublicInstance) != null;
         // Both sides are required: with StartFingerCapture present but finger null, sdkFinger is
         // false, so FingerMatchChip and AntiSpoofFinger are false and Edition defaults to HN212.
         bool sdkFinger = Has("StartFingerCapture") && finger?.Available == true;
@@ -164,7 +164,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     public async ValueTask DisposeAsync() => await StopAsync();
 
     /// <summary>
-    /// Get and t accept null, so a missing object anywhere in the device chain yields null fields
+    /// Get and Text accept null, so a missing object anywhere in the device chain yields null fields
     /// instead of throwing; only a missing IsDeviceConnected method throws.
     /// </summary>
     public DeviceInfo Info()
@@ -175,9 +175,9 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         var man = Get(dev, "ManufactureConfig") ?? Get(dev, "Manufacture");
         return new DeviceInfo(
             Model: "HN212" + (Edition == Edition.HN212_PLUS ? " PLUS" : ""),
-            SerialNumber: t(man, "SerialNumber") ?? t(dev, "SerialNumber"),
-            FirmwareVersion: t(man, "FwVersion"),
-            HardwareVersion: t(Get(dev, "HardwareConfig"), "HwVersion"),
+            SerialNumber: Text(man, "SerialNumber") ?? Text(dev, "SerialNumber"),
+            FirmwareVersion: Text(man, "FwVersion"),
+            HardwareVersion: Text(Get(dev, "HardwareConfig"), "HwVersion"),
             Connected: Call(_reader, "IsDeviceConnected") is true,
             Edition: Edition, VendorSdk: VendorVersion(), DalleliaSdk: SdkInfo.Version);
     }
@@ -247,20 +247,20 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     }
 
     /// <summary>
-    /// w accepts either raw bytes or a non-empty Base64 string and returns null for anything else
-    /// or for bad Base64; y maps a bool, or the texts SUCCESS/True and FAILURE/False, to a
+    /// Bytes accepts either raw bytes or a non-empty Base64 string and returns null for anything else
+    /// or for bad Base64; TriState maps a bool, or the texts SUCCESS/True and FAILURE/False, to a
     /// tri-state, with any other text giving null.
     /// </summary>
     private CitizenCard MapCard(object full)
     {
         // Chính sách dự án: chỉ đọc DG13 + DG2.
-        static byte[]? w(object f, string p) => Get(f, p) is byte[] ? (byte[])Get(f, p)! :
+        static byte[]? Bytes(object f, string p) => Get(f, p) is byte[] b ? b :
             Get(f, p) is string s && s.Length > 0 ? TryB64(s) : null;
-        static bool? y(object f, string p) => Get(f, p) switch { bool b => b, null => null, var v => v.ToString() switch { "SUCCESS" or "True" => true, "FAILURE" or "False" => false, _ => null } };
-        // DG13 is mandatory, while a null from w for Dg2 is passed on to Dg2Image.Extract.
-        var dg13 = w(full, "Dg13") ?? throw new InvalidOperationException("Thiếu DG13");
-        var face = Dg2Image.Extract(w(full, "Dg2")); // ảnh gốc từ chip
-        return Dg13Parser.ToCard(dg13, face, y(full, "VerifySOD"), y(full, "AaCaAuthen"));
+        static bool? TriState(object f, string p) => Get(f, p) switch { bool b => b, null => null, var v => v.ToString() switch { "SUCCESS" or "True" => true, "FAILURE" or "False" => false, _ => null } };
+        // DG13 is mandatory, while a null from Bytes for Dg2 is passed on to Dg2Image.Extract.
+        var dg13 = Bytes(full, "Dg13") ?? throw new InvalidOperationException("Thiếu DG13");
+        var face = Dg2Image.Extract(Bytes(full, "Dg2")); // ảnh gốc từ chip
+        return Dg13Parser.ToCard(dg13, face, TriState(full, "VerifySOD"), TriState(full, "AaCaAuthen"));
     }
 
     /// <summary>
@@ -271,11 +271,11 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     public async Task<CitizenCard?> ReadQrAsync(TimeSpan? timeout = null, CancellationToken ct = default)
     {
         var until = DateTime.UtcNow + (timeout ?? TimeSpan.FromSeconds(20));
-        var last = z(Get(_reader, "CardQrcodeData"));
+        var last = QrText(Get(_reader, "CardQrcodeData"));
         while (DateTime.UtcNow < until)
         {
             await Task.Delay(250, ct);
-            var q = z(Get(_reader, "CardQrcodeData"));
+            var q = QrText(Get(_reader, "CardQrcodeData"));
             if (string.IsNullOrEmpty(q) || q == last) continue;
             if (CccdQr.Parse(q) is { } card) return card;
         }
@@ -342,11 +342,11 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
                 return (null, new FaceMatch(0, false, "no_face", FaceHints.For("no_face").Vi));
             // Holds the raw vendor event object that OnVendor passed to TrySetResult.
             var ev = await _faceTcs.Task!;
-            var type = Get(ev!, "FaceType")?.ToString();
-            var data = Get(ev!, "FaceData") as byte[];
+            var type = Get(ev, "FaceType")?.ToString();
+            var data = Get(ev, "FaceData") as byte[];
             // Some vendor builds emit FACECAPTURE/UNKNOWN but carry the captured image with
             // Status=SUCCESS. Trust the image bytes over the enum label in that case.
-            if ((type == null || type == "UNKNOWN") && Get(ev!, "Status")?.ToString() == "SUCCESS"
+            if ((type == null || type == "UNKNOWN") && Get(ev, "Status")?.ToString() == "SUCCESS"
                 && data != null && data.Length > 0) type = "SUCCESS";
             // Only SUCCESS returns the image; every unlisted type, including a null one, falls
             // through to no_face.
@@ -427,7 +427,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
         try
         {
             var evName = Get(e, "EventName")?.ToString() ?? e.GetType().Name;
-            if (e.GetType().GetProperty("FaceType", BindingFlags.Public | BindingFlags.Instance) != null)
+            if (e.GetType().GetProperty("FaceType", PublicInstance) != null)
             {
                 var status = Get(e, "Status")?.ToString() ?? "";
                 var faceType = Get(e, "FaceType")?.ToString() ?? "";
@@ -505,8 +505,8 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
 
     // --- reflection helpers ---
     private static object? Get(object? o, string name) => o == null ? null :
-        o.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance)?.GetValue(o) ??
-        o.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance)?.GetValue(o);
+        o.GetType().GetProperty(name, PublicInstance)?.GetValue(o) ??
+        o.GetType().GetField(name, PublicInstance)?.GetValue(o);
     /// <summary>
     /// Tries a writable property first, converting to the underlying type of a nullable, so int 75
     /// sets an int? property to 75; then it tries a field. A missing member is ignored, and an
@@ -514,9 +514,9 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     /// </summary>
     private static void Set(object o, string name, object v)
     {
-        var p = o.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
+        var p = o.GetType().GetProperty(name, PublicInstance);
         if (p is { CanWrite: true }) { p.SetValue(o, Convert.ChangeType(v, Nullable.GetUnderlyingType(p.PropertyType) ?? p.PropertyType)); return; }
-        var f = o.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
+        var f = o.GetType().GetField(name, PublicInstance);
         if (f != null) f.SetValue(o, Convert.ChangeType(v, f.FieldType));
     }
     /// <summary>
@@ -525,8 +525,8 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     /// </summary>
     private static void SetEnum(object o, string name, string val)
     {
-        var p = o.GetType().GetProperty(name, BindingFlags.Public | BindingFlags.Instance);
-        var f = o.GetType().GetField(name, BindingFlags.Public | BindingFlags.Instance);
+        var p = o.GetType().GetProperty(name, PublicInstance);
+        var f = o.GetType().GetField(name, PublicInstance);
         var t = p?.PropertyType ?? f?.FieldType;
         if (t?.IsEnum != true || !Enum.TryParse(t, val, true, out var parsed)) return;
         if (p != null) p.SetValue(o, parsed); else f!.SetValue(o, parsed);
@@ -537,7 +537,7 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     /// callers unwrap InnerException.
     /// </summary>
     private static object? Call(object o, string name, params object?[] args) =>
-        (o.GetType().GetMethods(BindingFlags.Public | BindingFlags.Instance).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length)
+        (o.GetType().GetMethods(PublicInstance).FirstOrDefault(x => x.Name == name && x.GetParameters().Length == args.Length)
             ?? throw new MissingMethodException($"SDK hãng thiếu {o.GetType().Name}.{name}({args.Length}) – cần hiệu chỉnh DALLELIA-HN212")).Invoke(o, args);
     /// <summary>
     /// Any failure, including a missing method, is ignored.
@@ -547,10 +547,10 @@ public sealed class VellalioAdapter : IDalleliaHn212, IAsyncDisposable
     /// Returns null instead of throwing on malformed Base64.
     /// </summary>
     private static byte[]? TryB64(string s) { try { return Convert.FromBase64String(s); } catch { return null; } }
-    internal static string? t(object? o, string p) => o == null ? null : Get(o, p)?.ToString();
+    internal static string? Text(object? o, string p) => o == null ? null : Get(o, p)?.ToString();
     /// <summary>
     /// Reads the QR raw text under either casing of the member name; null when the object or both
     /// members are missing.
     /// </summary>
-    internal static string? z(object? q) { var s = Get(q, "rawtext") ?? Get(q, "RawText"); return s?.ToString(); }
+    internal static string? QrText(object? q) { var s = Get(q, "rawtext") ?? Get(q, "RawText"); return s?.ToString(); }
 }
