@@ -76,7 +76,7 @@ public class IdentifierTests(IdentifierFixture f) : IClassFixture<IdentifierFixt
         Assert.Equal("1.002", (await f.Json(HttpMethod.Get, "/api/app/records/" + b["id"]))["thu_tuc"]!.ToString());
         Assert.Equal(HttpStatusCode.NotFound, (await f.Http.GetAsync("/api/app/records/PID-nope")).StatusCode);
 
-        var audit = f.Host.P.Audit;
+        var audit = f.Host.Paths.Audit;
         File.WriteAllText(audit, File.ReadAllText(audit).Replace("\"1.002\"", "\"9.999\""));
         var chain = (await f.Json(HttpMethod.Get, "/api/app/records"))["chain"]!;
         Assert.Equal(1, chain["count"]!.GetValue<int>());

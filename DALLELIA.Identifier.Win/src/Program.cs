@@ -65,7 +65,7 @@ static class Program
         });
         _tray.ContextMenuStrip.Items.Add("Khởi động lại thiết bị đọc", null, async (_, _) => await _host.Bridge.RestartAsync());
         _tray.ContextMenuStrip.Items.Add("Mở thư mục nhật ký", null, (_, _) =>
-            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", _host.P.Logs) { UseShellExecute = true }));
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("explorer.exe", _host.Paths.Logs) { UseShellExecute = true }));
         _tray.ContextMenuStrip.Items.Add(new ToolStripSeparator());
         _tray.ContextMenuStrip.Items.Add("Thoát", null, (_, _) => Exit());
         _tray.DoubleClick += (_, _) => OpenWindow(_host.Settings, _host.Url);

@@ -66,8 +66,8 @@ public sealed class Paths
 
 public sealed record Settings
 {
-    private static readonly System.Text.Json.JsonSerializerOptions J = new() {
-        PropertyNamingPolicy = System.Text.Json.JsonNamingPolicy.SnakeCaseLower,
+    private static readonly JsonSerializerOptions J = new() {
+        PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower,
         WriteIndented = true,
         Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
         };

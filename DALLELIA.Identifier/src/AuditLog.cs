@@ -42,7 +42,7 @@ public sealed class AuditLog
                     .Select(k => JsonSerializer.Serialize(k.Key) + ":" + Canon(k.Value))) + "}";
             case JsonArray a: return "[" + string.Join(",", a.Select(Canon)) + "]";
             default:
-                return n.ToJsonString(new System.Text.Json.JsonSerializerOptions {
+                return n.ToJsonString(new JsonSerializerOptions {
                     Encoder = System.Text.Encodings.Web.JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
         }
     }

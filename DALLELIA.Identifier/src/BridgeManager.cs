@@ -31,7 +31,7 @@ public sealed class BridgeManager : IDisposable
     public BridgeManager(Paths p, Func<Settings> settings) { _p = p; _settings = settings; }
 
     private static string ServiceTokenFile => OperatingSystem.IsWindows()
-        ? @"C:\ProgramData\DALLELIA\HN212\bridge.token"            // V2: DALLELIA-HN212 (SYSTEM)
+        ? @"C:\ProgramData\DALLELIA\HN212\bridge.token"            // DALLELIA-HN212 (SYSTEM)
         : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.DoNotVerify), "dallelia-hn212", "bridge.token");
 
     public async Task StartAsync()
@@ -71,13 +71,13 @@ public sealed class BridgeManager : IDisposable
             Source = "none"; Log.W(LastError); return;
         }
         int port = 8768;                            // KHÔNG đụng 8766 nếu dịch vụ đang chạy
-        string tokFile0 = Path.Combine(_p.BridgeData, "bridge.token");
+        string tokFile = Path.Combine(_p.BridgeData, "bridge.token");
         // Bridge đã chạy từ trước CHỈ ĐƯỢC DÙNG LẠI nếu cùng chế độ.
-        if (await Healthy(new Uri($"http://127.0.0.1:{port}/")) is { } hm && File.Exists(tokFile0)
+        if (await Healthy(new Uri($"http://127.0.0.1:{port}/")) is { } hm && File.Exists(tokFile)
                 && (hm == "mock") == sim)
         {
             Base = new Uri($"http://127.0.0.1:{port}/");
-            Token = File.ReadAllText(tokFile0).Trim();
+            Token = File.ReadAllText(tokFile).Trim();
             Source = "bundled"; Mode = hm; LastError = null;
             Log.W("Dùng lại Bridge kèm theo đang chạy (" + hm + ")");
             return;
@@ -112,7 +112,6 @@ public sealed class BridgeManager : IDisposable
         Source = "bundled";
 
         // Đợi bridge.token do chính nó ghi và health phản hồi (tối đa 15 s)
-        string tokFile = Path.Combine(_p.BridgeData, "bridge.token");
         for (int i = 0; i < 60; i++)
         {
             await Task.Delay(250);

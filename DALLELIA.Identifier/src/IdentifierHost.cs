@@ -21,7 +21,7 @@ namespace DALLELIA.Identifier;
 /// </summary>
 public sealed class IdentifierHost
 {
-    public Paths P { get; }
+    public Paths Paths { get; }
     public Settings Settings { get; private set; }
     public BridgeManager Bridge { get; }
     public AuditLog Audit { get; }
@@ -37,21 +37,21 @@ public sealed class IdentifierHost
 
     public IdentifierHost(string? dataDir = null, int port = 8767)
     {
-        P = new Paths(dataDir);
-        Log.Init(P);
-        Settings = Settings.Load(P);
-        DeviceId = P.DeviceId();
+        Paths = new Paths(dataDir);
+        Log.Init(Paths);
+        Settings = Settings.Load(Paths);
+        DeviceId = Paths.DeviceId();
         Port = port;
-        Bridge = new BridgeManager(P, () => Settings) { Restarted = PushPolicy };
-        Audit = new AuditLog(P);
-        Updater = new Updater(P, () => Settings, DeviceId) { IsBusy = () => _busy && DateTime.UtcNow - _lastBusy < TimeSpan.FromMinutes(3) };
+        Bridge = new BridgeManager(Paths, () => Settings) { Restarted = PushPolicy };
+        Audit = new AuditLog(Paths);
+        Updater = new Updater(Paths, () => Settings, DeviceId) { IsBusy = () => _busy && DateTime.UtcNow - _lastBusy < TimeSpan.FromMinutes(3) };
     }
 
     public bool Busy => _busy && DateTime.UtcNow - _lastBusy < TimeSpan.FromMinutes(3);
 
     public async Task StartAsync(string webRoot)
     {
-        Log.W($"DALLELIA-Identifier {AppInfo.Version}+101 khởi động · dữ liệu {P.Data}");
+        Log.W($"DALLELIA-Identifier {AppInfo.Version}+{AppInfo.Build} khởi động · dữ liệu {Paths.Data}");
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls(Url.TrimEnd('/'));
         builder.Logging.ClearProviders();
@@ -91,17 +91,17 @@ public sealed class IdentifierHost
         // Giao diện tĩnh
         app.UseStaticFiles(new StaticFileOptions {
             FileProvider = files, ServeUnknownFileTypes = false,
-            ContentTypeProvider = Ctp(),
+            ContentTypeProvider = ContentTypes(),
             OnPrepareResponse = c => { c.Context.Response.Headers["Cache-Control"] = "no-cache"; }
         });
 
         // API ứng dụng (biên bản, updater, cấu hình) — còn lại là cầu nối thuần trong suốt
-        app.MapGet("/api/app/info", () => Results.Json(new { name = "DALLELIA-Identifier", version = AppInfo.Version, build = 101, device_id = DeviceId, data_dir = P.Data, os = Environment.OSVersion.VersionString, bridge = new { source = Bridge.Source, mode = Bridge.Mode, running = Bridge.Token != null, last_error = Bridge.LastError, restarts = Bridge.Restarts }, settings = Settings, update = new { state = Updater.State, message = Updater.Message, progress = Updater.Progress, last_check = Updater.LastCheck, latest = Updater.Latest?["version"]?.ToString(), has_rollback = Updater.InstallRoot() != null } }, J));
+        app.MapGet("/api/app/info", () => Results.Json(new { name = "DALLELIA-Identifier", version = AppInfo.Version, build = AppInfo.Build, device_id = DeviceId, data_dir = Paths.Data, os = Environment.OSVersion.VersionString, bridge = new { source = Bridge.Source, mode = Bridge.Mode, running = Bridge.Token != null, last_error = Bridge.LastError, restarts = Bridge.Restarts }, settings = Settings, update = new { state = Updater.State, message = Updater.Message, progress = Updater.Progress, last_check = Updater.LastCheck, latest = Updater.Latest?["version"]?.ToString(), has_rollback = Updater.InstallRoot() != null } }, J));
         app.MapPut("/api/app/settings", async (HttpContext ctx) => {
             var s = (await JsonSerializer.DeserializeAsync<Settings>(ctx.Request.Body, J))?.Clean();
             if (s == null) return Results.BadRequest();
             var needRestart = s.Simulation != Settings.Simulation || s.FaceCamera != Settings.FaceCamera;
-            Settings = s; s.Save(P);
+            Settings = s; s.Save(Paths);
             if (needRestart) await Bridge.RestartAsync();
             await PushPolicy();
             Log.W($"Cập nhật cấu hình (mô phỏng={s.Simulation}, mức mặc định={s.ModeDefault})");
@@ -113,7 +113,7 @@ public sealed class IdentifierHost
         app.MapPost("/api/app/bridge/restart", async () => { await Bridge.RestartAsync(); return Results.Json(new { ok = Bridge.Token != null, message = Bridge.LastError }); });
         app.MapPost("/api/app/record", async (HttpContext ctx) => {
             if (ctx.Request.ContentLength > 64_000) return Results.StatusCode(413);
-            if (await System.Text.Json.Nodes.JsonNode.ParseAsync(ctx.Request.Body) is not System.Text.Json.Nodes.JsonObject s) return Results.BadRequest();
+            if (await JsonNode.ParseAsync(ctx.Request.Body) is not JsonObject s) return Results.BadRequest();
             var rec = Audit.Append(s);
             Log.W($"Biên bản {rec["id"]} · {rec["ket_luan"]} · cccd …{rec["cccd4"]}");
             return Results.Json(rec);
@@ -164,7 +164,7 @@ public sealed class IdentifierHost
         catch (Exception e) { Log.W("Không đẩy được ngưỡng sang Bridge: " + e.Message); }
     }
 
-    static FileExtensionContentTypeProvider Ctp()
+    static FileExtensionContentTypeProvider ContentTypes()
         => new()
         {
             Mappings =

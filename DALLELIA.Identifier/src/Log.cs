@@ -19,7 +19,7 @@ public static class Log
       try
       {
         var fi = new FileInfo(_file);
-        if (fi != null && fi.Exists && fi.Length > 5000000) return;
+        if (fi.Exists && fi.Length > 5000000) return;
         File.AppendAllText(_file, line + Environment.NewLine);
       }
       catch { }
