@@ -13,7 +13,7 @@ using DALLELIA.HN212.Bridge;
 // Chạy:  DALLELIA.HN212.Bridge.exe --port 8766 [--mock]
 // ──────────────────────────────────────────────────────────
 
-// ── 1. parse args ──
+// ── parse args ──
 var argv = Environment.GetCommandLineArgs();
 bool Has(string f) => argv.Contains(f);
 string? Val(string k) { var i = Array.IndexOf(argv, k); return i >= 0 && i + 1 < argv.Length ? argv[i + 1] : null; }
@@ -35,7 +35,7 @@ if (!File.Exists(tokenPath))
         System.Security.Cryptography.RandomNumberGenerator.GetBytes(24)));
 var token = File.ReadAllText(tokenPath).Trim();
 
-// ── 2. chọn thiết bị đọc ──
+// ── chọn thiết bị đọc ──
 var vendor = VendorLoader.Locate(Val("--vendor"));
 VellalioAdapter.FaceCameraHint = Val("--face-cam") ?? FaceCamPref(dataDir);
 IDalleliaHn212 dev;
@@ -54,7 +54,7 @@ else
     mode = "vellalio";
 }
 
-// ── 3. lõi ──
+// ── lõi ──
 var policy = new VerificationPolicy(75, 75, 2);
 var store = new SecureTemp(Val("--temp"));
 int swept = store.SweepAll();
@@ -93,7 +93,7 @@ app.Use(async (ctx, next) =>
     await next();
 });
 
-Sess S(string id) => sessions.GetOrAdd(id, _ => new Sess());
+Sess Session(string id) => sessions.GetOrAdd(id, _ => new Sess());
 object CardDto(Sess s)
 {
     var c = s.Card is null ? null : s.Card with { AnhChip = null, Dg13Raw = new Dictionary<int, string>() };  // chip trả qua /photo
@@ -124,12 +124,12 @@ app.MapPost("/v1/policy", (VerificationPolicy p) => policy = p with
 // ── session ──
 app.MapPost("/v1/session/start", () => { var id = Guid.NewGuid().ToString("N"); sessions[id] = new Sess(); return new { session = id }; });
 app.MapPost("/v1/session/{id}/end", (string id) => { store.WipeSession(id); sessions.TryRemove(id, out _); return new { ok = true, wiped = true }; });
-app.MapGet("/v1/session/{id}", (string id) => CardDto(S(id)));
+app.MapGet("/v1/session/{id}", (string id) => CardDto(Session(id)));
 
 // ── F1 ──
 app.MapPost("/v1/session/{id}/card", async (string id, ReadReq? r, CancellationToken ct) =>
 {
-    var s = S(id);
+    var s = Session(id);
     CitizenCard card;
     try
     {
@@ -146,7 +146,7 @@ app.MapPost("/v1/session/{id}/card", async (string id, ReadReq? r, CancellationT
 });
 app.MapPost("/v1/session/{id}/qr", async (string id, CancellationToken ct) =>
 {
-    var s = S(id);
+    var s = Session(id);
     var card = await dev.ReadQrAsync(TimeSpan.FromSeconds(20), ct);
     if (card is null) return Results.Json(new { message = "Chưa quét được mã QR" }, statusCode: 408);
     // KHÔNG ghi đè dữ liệu chip đã có (thiếu "anh_chip")
@@ -155,7 +155,7 @@ app.MapPost("/v1/session/{id}/qr", async (string id, CancellationToken ct) =>
 });
 app.MapGet("/v1/session/{id}/photo", (string id) =>
 {
-    var img = S(id).Card?.AnhChip;
+    var img = Session(id).Card?.AnhChip;
     if (img is not { Length: > 3 }) return Results.NotFound();
     if (img[0] == 0xFF && img[1] == 0xD8) return Results.Bytes(img, "image/jpeg");
     return Results.Json(new { message = "Ảnh chip dạng JPEG2000 – giao diện không hiển thị trực tiếp", format = "jp2" }, statusCode: 415);
@@ -164,7 +164,7 @@ app.MapGet("/v1/session/{id}/photo", (string id) =>
 // ── 1A ──
 app.MapPost("/v1/session/{id}/face", async (string id, FaceReq? r, CancellationToken ct) =>
 {
-    var s = S(id);
+    var s = Session(id);
     if (r?.Skip == true) { s.Flags = policy.WithFace(s.Flags, null); return Results.Json(CardDto(s)); }
 
     var anh = s.Card?.AnhChip;
@@ -191,7 +191,7 @@ app.MapPost("/v1/session/{id}/face", async (string id, FaceReq? r, CancellationT
 // ── 1B ──
 app.MapPost("/v1/session/{id}/finger", async (string id, FaceReq? r, CancellationToken ct) =>
 {
-    var s = S(id);
+    var s = Session(id);
     if (r?.Skip == true) { s.Flags = s.Flags with { F1b = FlagState.Skipped }; return new { session = CardDto(s), finger = new FingerResult(FingerStatus.Canceled) }; }
     var fr = await dev.VerifyFingerAsync(s.Card ?? new CitizenCard(), r?.TimeoutSec is { } t ? TimeSpan.FromSeconds(t) : TimeSpan.FromSeconds(20), ct);
     s.Flags = policy.WithFinger(s.Flags, fr);

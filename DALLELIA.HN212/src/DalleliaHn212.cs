@@ -1,7 +1,7 @@
 namespace DALLELIA.HN212;
 
 /// <summary>
-/// Ba tầng API chạy chung một controller (01_Kien_truc_va_Modules §5):
+/// Ba tầng API chạy chung một controller:
 /// 0 Native · 1 SafeWrapper · 2 Business. Tầng 2 là API khuyến nghị.
 /// </summary>
 public interface IDalleliaHn212 : IAsyncDisposable

@@ -3,7 +3,7 @@ namespace DALLELIA.HN212;
 /// <summary>
 /// SDK trả mã vấn đề chất lượng khuôn mặt (result.Status khi capture).
 /// Nguồn mã: controlres2_win_20260421 (bảng rút từ error_en.xml v2.0.5.0) +
-/// v2.1.6. Namespace com.hanvon.livenessresult (xem 01 §2.2).
+/// v2.1.6. Namespace com.hanvon.livenessresult.
 /// </summary>
 public static class FaceHints
 {

@@ -72,7 +72,7 @@ public sealed class MockReader : IDalleliaHn212, IAsyncDisposable
         if (FaceProblemOnce is string prob)
         {
             FaceProblemOnce = null;
-            return (null, new FaceMatch(0, false, prob, FaceHints.For(prob).Item1));
+            return (null, new FaceMatch(0, false, prob, FaceHints.For(prob).Vi));
         }
         return (new byte[] { 0xFF, 0xD8, 0xFF, 0xD9 }, new FaceMatch(100, true));
     }

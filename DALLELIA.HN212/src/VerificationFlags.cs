@@ -3,8 +3,8 @@ namespace DALLELIA.HN212;
 public enum FlagState { NotDone = 0, Skipped = 1, Passed = 2, Failed = 3, NotSupported = 4 }
 
 /// <summary>
-/// Cờ đối soát (dalleliaQuerySensors theo 03_File_huong_dan §4.11).
-/// Flow III: 1 = thẻ/QR khớp hệ thống, 1a = khuôn mặt, 1b = vân tay.
+/// Cờ đối soát (dalleliaQuerySensors).
+/// 1 = thẻ/QR khớp hệ thống, 1a = khuôn mặt, 1b = vân tay.
 /// BiometricFailed = 1a hoặc 1b = 3 (retval đặc tả); BiometricNotVerified ≠ fail.
 /// </summary>
 public sealed record VerificationFlags

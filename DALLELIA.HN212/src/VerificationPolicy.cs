@@ -2,7 +2,7 @@ namespace DALLELIA.HN212;
 
 /// <summary>
 /// Chính sách ngưỡng. QUAN TRỌNG: phía thiết bị KHÔNG quyết định so khớp
-/// (01 §5) — SDK trả khuôn mặt chụp (IsLiveness=true) + %. Các ngưỡng dưới
+/// — SDK trả khuôn mặt chụp (IsLiveness=true) + %. Các ngưỡng dưới
 /// đây chỉ phục vụ UI/luồng; quyết định khớp thuộc tầng SoKhopKhuonMat +
 /// ngưỡng thị lực theo quy định.
 /// </summary>
